@@ -23,7 +23,7 @@ namespace DownloadFiles
 				var reader = new StreamReader(stream);
 				string s = "";
 				while ((s = reader.ReadLine()) != null)
-					urls.Add(s);
+					if (!string.IsNullOrWhiteSpace(s)) urls.Add(s);
 			}
 
 			DownloadImage(urls).Wait();
@@ -32,7 +32,7 @@ namespace DownloadFiles
 		{
 			if(!Directory.Exists("images/" + folder))
 				Directory.CreateDirectory("images/" + folder);
-			var names = urls.Select(x => x.Substring(x.LastIndexOf('/'))).ToArray();
+			var names = urls.Select(x => x.Substring(x.LastIndexOf('/') + 1)).ToArray();
 			for (int i = 0; i < urls.Count; i++)
 			{
 				// Awaiting inside the loop downloads one file at a time, in list order.

@@ -97,7 +97,8 @@ public class DownloadTests : IDisposable
     [Fact]
     public void DownloadFilesSavesEachUrlInOrder()
     {
-        File.WriteAllLines(Path.Combine(temp, "list.txt"), Release().assets.Select(a => a.urls[0]));
+        // Blank lines between the URLs are skipped.
+        File.WriteAllLines(Path.Combine(temp, "list.txt"), Release().assets.SelectMany(a => new[] { a.urls[0], "" }));
         var run = Mono(temp, "DownloadFiles.exe", "list.txt", "pics");
         Assert.Equal(0, run.code);
         Assert.Matches("downloading 1 .*setup\\.exe\\s+downloading 2 .*data\\.bin", run.output);
