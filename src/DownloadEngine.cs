@@ -44,8 +44,8 @@ sealed class DownloadEngine
     internal DownloadEngine(Manifest manifest, string cache)
     {
         Manifest = manifest;
-        // buildId must match the cache folder name on line 53, so one build's staging folder is
-        // never reused by another.
+        // buildId must match the cache folder name, checked below, so one build's staging folder
+        // is never reused by another.
         if (!Regex.IsMatch(manifest.buildId, "^[A-Za-z0-9-]+$") || manifest.assets == null || manifest.assets.Length == 0) throw new Exception("安装清单无效。");
         Cache = Path.GetFullPath(cache);
         if (!string.Equals(new DirectoryInfo(Cache).Name, manifest.buildId, StringComparison.OrdinalIgnoreCase)) throw new Exception("安装暂存目录与当前版本不匹配。");
@@ -219,8 +219,8 @@ sealed class DownloadEngine
                     Log("retry file=" + asset.filename + " offset=" + saved + " host=" + new Uri(url).Host + " proxy=" + systemProxy + " error=" + problem.Message);
                     offset = saved;
                     segmentTransfers = 0;
-                    // After a failure the segment size is halved, but never below 256 KB. Line 187
-                    // doubles it back toward 4 MB after every four successful ranges in a row.
+                    // After a failure the segment size is halved, but never below 256 KB. The try
+                    // block doubles it back toward 4 MB after every four successful ranges in a row.
                     segment = Math.Max(262144, segment / 2);
                     // Routes run from 0 to twice the number of URLs minus one. Route % count picks
                     // the URL, and the upper half repeats every URL through the system proxy. For
