@@ -21,14 +21,14 @@ namespace DownloadFiles
 			using (var stream = new FileStream(path, FileMode.Open))
 			{
 				var reader = new StreamReader(stream);
-				string s = "";
-				while ((s = reader.ReadLine()) != null)
-					if (!string.IsNullOrWhiteSpace(s)) urls.Add(s);
+				string line;
+				while ((line = reader.ReadLine()) != null)
+					if (!string.IsNullOrWhiteSpace(line)) urls.Add(line);
 			}
 
-			DownloadImage(urls).Wait();
+			DownloadImages(urls).Wait();
         }
-		static async Task DownloadImage(List<string> urls)
+		static async Task DownloadImages(List<string> urls)
 		{
 			if(!Directory.Exists("images/" + folder))
 				Directory.CreateDirectory("images/" + folder);
@@ -43,12 +43,12 @@ namespace DownloadFiles
 		/// <summary>
 		/// The counter starts at 1 and only goes up, numbering the progress lines.
 		/// </summary>
-		static int i = 1;
+		static int counter = 1;
 		static async Task DownloadImage(string url, string name)
 		{
 			using (var client = new WebClient())
 			{
-				Console.WriteLine("downloading {0} {1}", i++, url);
+				Console.WriteLine("downloading {0} {1}", counter++, url);
 				await client.DownloadFileTaskAsync(url, "images/" + folder + "/" + name);
 			}
 		}
